@@ -1,0 +1,4 @@
+using MelonLoader;
+using ExplosiveBullets;
+
+[assembly: MelonInfo(typeof(ExplosiveBullets.ExplosiveBullets), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author, BuildInfo.DownloadLink)]
