@@ -121,7 +121,7 @@ namespace ModThatIsNotMod
 
     public static class Audio
     {
-        public static AudioMixerGroup sfxMixer = new() { name = "SFX" };
+        public static AudioMixerGroup sfxMixer = new();
     }
 }
 

@@ -15,10 +15,11 @@ namespace MelonLoader
     public class MelonInfoAttribute : Attribute
     {
         public Type SystemType;
-        public string Name, Version, Author, DownloadLink;
+        public string Name;
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            SystemType = type;
+            Name = name;
         }
     }
 
@@ -52,11 +53,7 @@ namespace MelonLoader
 
     public static class MelonCoroutines
     {
-        public static object Start(IEnumerator routine)
-        {
-            UnityEngine.Time.Start(routine);
-            return routine;
-        }
+        public static void Start(IEnumerator routine) => UnityEngine.Time.Start(routine);
     }
 
     public static class MelonPreferences

@@ -9,15 +9,14 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None, DontUnloadUnusedAsset = 32 }
-    public enum ForceMode { Force, Impulse }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
+    public enum ForceMode { Impulse = 1 }
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static Color red => new Color(1, 0, 0);
-        public static Color white => new Color(1, 1, 1);
+        public float r, g, b;
+        public static Color red => new Color { r = 1 };
+        public static Color white => new Color { r = 1, g = 1, b = 1 };
     }
 
     public struct Vector3
@@ -31,13 +30,11 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public float magnitude => MathF.Sqrt(Dot(this, this));
         public Vector3 normalized => magnitude > 0 ? this * (1 / magnitude) : zero;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp(t, 0, 1);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", x, y, z);
     }
 
     public struct Quaternion
@@ -70,9 +67,9 @@ namespace UnityEngine
         {
             get
             {
-                var q = new Quaternion(Value(), Value(), Value(), Value());
-                var n = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-                return n == 0 ? Quaternion.identity : new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
+                var (v, w) = (new Vector3(Value(), Value(), Value()), Value());
+                var n = MathF.Sqrt(Vector3.Dot(v, v) + w * w);
+                return new Quaternion(v.x / n, v.y / n, v.z / n, w / n);
             }
         }
     }
@@ -103,13 +100,15 @@ namespace UnityEngine
         {
             deltaTime = seconds * timeScale;
             time += deltaTime;
-            var due = routines.Where(r => r.wake <= time).ToList();
-            foreach (var r in due) { routines.Remove(r); Step(r.routine); }
+            foreach (var r in routines.Where(r => r.wake <= time).ToList())
+            {
+                routines.Remove(r);
+                Step(r.routine);
+            }
             foreach (var d in destroys.Where(d => d.due <= time).ToList())
             {
                 destroys.Remove(d);
-                if (d.obj is GameObject g) GameObject.scene.Remove(g);
-                else if (d.obj is Component c) c.gameObject.components.Remove(c);
+                GameObject.scene.Remove(d.obj as GameObject);
             }
         }
     }
@@ -130,7 +129,7 @@ namespace UnityEngine
             copy.transform.localScale = original.transform.localScale;
             copy.transform.position = position;
             copy.transform.rotation = rotation;
-            foreach (var c in original.components.Where(c => c is not Transform)) copy.Add(c.Copy());
+            foreach (var c in original.components.Where(c => c is not Transform)) copy.Add((Component)c.MemberwiseClone());
             return copy;
         }
     }
@@ -143,12 +142,11 @@ namespace UnityEngine
         public bool activeSelf = true;
         public Transform transform;
 
-        public GameObject(string name) : this(name, true) { }
-        internal GameObject(string name, bool live)
+        public GameObject(string name)
         {
             this.name = name;
             transform = (Transform)Add(new Transform());
-            if (live) scene.Add(this);
+            scene.Add(this);
         }
 
         internal Component Add(Component c)
@@ -173,7 +171,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public new string name => gameObject.name;
-        internal Component Copy() => (Component)MemberwiseClone();
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() where T : Component
         {
@@ -225,7 +222,7 @@ namespace UnityEngine
             });
     }
 
-    public class Light : Component { public float range, intensity = 1; }
+    public class Light : Component { public float range, intensity; }
 
     public class ParticleSystem : Component
     {
@@ -260,11 +257,11 @@ namespace UnityEngine
         public Object LoadAsset(string name)
         {
             var parts = lines.Select(l => l.Split(' ')).FirstOrDefault(p => p[0] == name);
-            if (parts == null) return null;
             var assetName = System.IO.Path.GetFileNameWithoutExtension(name);
             if (!name.EndsWith(".prefab"))
                 return new AudioClip { name = assetName, length = float.Parse(parts[1], CultureInfo.InvariantCulture) };
-            var prefab = new GameObject(assetName, false) { activeSelf = false };
+            var prefab = new GameObject(assetName) { activeSelf = false };
+            GameObject.scene.Remove(prefab);
             foreach (var type in parts.Skip(1)) prefab.Add((Component)Activator.CreateInstance(Type.GetType("UnityEngine." + type, true)));
             return prefab;
         }
