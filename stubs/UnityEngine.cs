@@ -212,14 +212,17 @@ namespace UnityEngine
             Object.FindObjectsOfType<Collider>().Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
 
         // Each collider is taken as a sphere of diameter localScale.x around its position.
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            Object.FindObjectsOfType<Collider>().Any(c =>
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
+        {
+            var d = direction.normalized;
+            return Object.FindObjectsOfType<Collider>().Any(c =>
             {
                 if ((1 << c.gameObject.layer & layerMask) == 0) return false;
                 var p = c.transform.position;
-                var along = Mathf.Clamp(Vector3.Dot(p - origin, direction.normalized), 0, maxDistance);
-                return Vector3.Distance(origin + direction.normalized * along, p) <= c.transform.localScale.x / 2;
+                var along = Mathf.Clamp(Vector3.Dot(p - origin, d), 0, maxDistance);
+                return Vector3.Distance(origin + d * along, p) <= c.transform.localScale.x / 2;
             });
+        }
     }
 
     public class Light : Component { public float range, intensity; }
