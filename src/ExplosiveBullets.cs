@@ -31,6 +31,9 @@ namespace ExplosiveBullets
             {
                 if (ExplosiveBullets.explosiveCheck && ExplosiveBullets.enabled)
                     ExplosiveBullets.MakeExplosive(ProjectilePool._instance.lastSpawn);
+                // An unarmed reuse of a pooled projectile drops its old listener.
+                else if (ExplosiveBullets.actions.Remove(ProjectilePool._instance.lastSpawn.GetInstanceID(), out var action))
+                    ProjectilePool._instance.lastSpawn.onCollision.RemoveListener(action);
             }
         }
 
@@ -218,10 +221,11 @@ namespace ExplosiveBullets
             }
 
             var allcol = Physics.OverlapSphere(world, radius);
+            var bodies = new HashSet<Rigidbody>();
             foreach (var col in allcol)
             {
                 var rb = col.attachedRigidbody;
-                if (rb == null) continue;
+                if (rb == null || !bodies.Add(rb)) continue;
                 // Skips bodies that have a layer-13 collider on the line from just behind the hit
                 // point to them. The start is pulled back 0.1 along the bullet direction so the
                 // struck surface is not counted.

@@ -98,7 +98,9 @@ namespace StressLevelZero.Pool
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SpawnProjectile(Vector3 position, Quaternion direction, BulletObject bulletObject, string weaponName, TriggerRefProxy proxy)
         {
-            var projectile = new GameObject("Projectile").AddComponent<Projectile>();
+            // Reuses a despawned projectile.
+            var projectile = GameObject.scene.Find(g => g.name == "Projectile" && !g.activeSelf)?.GetComponent<Projectile>() ?? new GameObject("Projectile").AddComponent<Projectile>();
+            projectile.gameObject.SetActive(true);
             projectile.transform.position = position;
             projectile._direction = direction * Vector3.forward;
             ProjectilePool._instance.lastSpawn = projectile;

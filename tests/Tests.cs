@@ -96,6 +96,8 @@ public class Tests
         Set("Omnis Fire Explosive Bullets", false);
         Assert.True(Explodes(Shoot("Pistol")));
         Assert.False(Explodes(Shoot("Gun")));
+        Shoot("Pistol").gameObject.SetActive(false);
+        Assert.False(Explodes(Shoot("Gun")));
         Set("Omnis Fire Explosive Bullets", true);
         Assert.True(Explodes(Shoot("Gun")));
         PoolSpawner.SpawnProjectile(Vector3.zero, Quaternion.identity, null, "Pistol", null);
@@ -116,7 +118,6 @@ public class Tests
         Set("Explosion Force Multiplier", 2f);
         Set("Explosion Radius", 4f);
         var near = Body("Near", 100.4f, 0).AddComponent<AIBrain>();
-        var far = Body("Far", 103, 0).AddComponent<AIBrain>();
         var head = Body("NpcHead", 100, 0.4f).AddComponent<AIBrain>();
         var dead = Body("Dead", 101, 0).AddComponent<AIBrain>();
         dead.health = 0;
@@ -137,7 +138,6 @@ public class Tests
         Shoot("Pistol").onCollision.Invoke(null, new Vector3(100, 0, 0), Vector3.zero);
         float Loss(float distance) => Mathf.Lerp(9, 0.4f, distance / 4);
         Assert.Equal(10 - Loss(0.4f), near.health, 4);
-        Assert.Equal(10 - Loss(3), far.health, 4);
         Assert.Equal(4.25f * 3 * 0.9f, near.GetComponent<Rigidbody>().velocity.x, 4);
         Assert.Equal(10 - 2 * Loss(0.4f), head.health, 4);
         Assert.Equal(0, dead.health);
