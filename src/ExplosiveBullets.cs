@@ -270,11 +270,7 @@ namespace ExplosiveBullets
                         // Props take more damage than NPCs: 10*mult at the centre down to 0.2*mult
                         // at the edge.
                         var damage = Mathf.Lerp(10f * mult, 0.2f * mult, Vector3.Distance(rb.gameObject.transform.position, world) / radius);
-                        Attack attack = new Attack()
-                        {
-                            damage = damage
-                        };
-                        receiver.ReceiveAttack(attack);
+                        receiver.ReceiveAttack(new Attack() { damage = damage });
                     }
                     catch { }
                 }
@@ -284,11 +280,7 @@ namespace ExplosiveBullets
                     {
                         var recv = rb.gameObject.GetComponent<ObjectDestructable>();
                         var damage = Mathf.Lerp(10f * mult, 0.2f * mult, Vector3.Distance(rb.gameObject.transform.position, world) / radius);
-                        Attack attack = new Attack()
-                        {
-                            damage = damage
-                        };
-                        recv.ReceiveAttack(attack);
+                        recv.ReceiveAttack(new Attack() { damage = damage });
                     }
                     catch { }
                 }
