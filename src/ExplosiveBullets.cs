@@ -130,7 +130,7 @@ namespace ExplosiveBullets
 
         public override void OnApplicationQuit()
         {
-            DoBullshit();
+            SavePrefs();
         }
         
         public static int sources = 0;
@@ -329,7 +329,7 @@ namespace ExplosiveBullets
         /// Writes the current menu values back to preferences on quit; this is the only place
         /// changes are saved.
         /// </summary>
-        public void DoBullshit()
+        public void SavePrefs()
         {
             MelonPreferences.SetEntryValue("ExplosiveBullets", "Enabled", enabled);
             MelonPreferences.SetEntryValue("ExplosiveBullets", "Explosion Force Multiplier", mult);
@@ -347,7 +347,7 @@ namespace ExplosiveBullets
             MelonPreferences.CreateEntry<bool>("ExplosiveBullets", "Enabled", true, "Enabled");
             MelonPreferences.CreateEntry<float>("ExplosiveBullets", "Explosion Radius", 2f, "Explosion Radius");
             MelonPreferences.CreateEntry<float>("ExplosiveBullets", "Explosion Force Multiplier", 1f, "Explosion Force Multiplier");
-            // Keys here must match the strings used in GetValues and DoBullshit exactly.
+            // Keys here must match the strings used in GetValues and SavePrefs exactly.
             MelonPreferences.CreateEntry<bool>("ExplosiveBullets", "Omni", false, "Omniprojectors also fire explosive bullets");
             MelonPreferences.Save();
         }
