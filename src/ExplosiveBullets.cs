@@ -59,14 +59,14 @@ namespace ExplosiveBullets
             Hooking.OnPreFireGun += OnPreFire;
             Hooking.OnPostFireGun += OnPostFire;
 
-            var MAIN = MenuManager.CreateCategory("Explosive Bullets", Color.red);
+            var menu = MenuManager.CreateCategory("Explosive Bullets", Color.red);
             
-            MAIN.CreateBoolElement("Enabled", Color.white, enabled, (one) => enabled = one);
+            menu.CreateBoolElement("Enabled", Color.white, enabled, (value) => enabled = value);
             // Menu bounds allow negative force and radius; no further clamping happens before
             // these values are used.
-            MAIN.CreateFloatElement("Explosion Force Multiplier", Color.white, mult, (two) => mult = two, 0.1f, -1000, 1000, true);
-            MAIN.CreateFloatElement("Explosion Radius", Color.white, radius, (three) => radius = three, 0.1f, -1000, 1000, true);
-            MAIN.CreateBoolElement("Omnis Fire Explosive Bullets", Color.white, omni, (one) => omni = one);
+            menu.CreateFloatElement("Explosion Force Multiplier", Color.white, mult, (value) => mult = value, 0.1f, -1000, 1000, true);
+            menu.CreateFloatElement("Explosion Radius", Color.white, radius, (value) => radius = value, 0.1f, -1000, 1000, true);
+            menu.CreateBoolElement("Omnis Fire Explosive Bullets", Color.white, omni, (value) => omni = value);
             Assets();
         }
 
