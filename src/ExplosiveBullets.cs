@@ -148,17 +148,17 @@ namespace ExplosiveBullets
             position = Vector3.Lerp(position, Player.GetPlayerHead().transform.position, 0.4f);
             var ExplosionObj = new GameObject("Expl");
             ExplosionObj.transform.position = position;
-            var vol = ExplosionObj.AddComponent<AudioSource>();
-            vol.spatialBlend = 1f;
-            vol.outputAudioMixerGroup = Audio.sfxMixer;
-            vol.clip = clip;
-            vol.pitch *= Time.timeScale;
+            var source = ExplosionObj.AddComponent<AudioSource>();
+            source.spatialBlend = 1f;
+            source.outputAudioMixerGroup = Audio.sfxMixer;
+            source.clip = clip;
+            source.pitch *= Time.timeScale;
             // Compensates for slow motion: at timeScale 0.5, volume is divided by 0.6, giving 87.5
             // instead of 52.5.
-            vol.volume = volume / Mathf.Lerp(0.2f, 1f, Time.timeScale);
-            vol.Play();
-            UnityEngine.Object.Destroy(ExplosionObj, vol.clip.length);
-            MelonCoroutines.Start(SrcDel(vol.clip.length));
+            source.volume = volume / Mathf.Lerp(0.2f, 1f, Time.timeScale);
+            source.Play();
+            UnityEngine.Object.Destroy(ExplosionObj, source.clip.length);
+            MelonCoroutines.Start(SrcDel(source.clip.length));
         }
         
         static IEnumerator SrcDel(float t)
