@@ -137,7 +137,7 @@ namespace ExplosiveBullets
 
         public static void PlayClip(Vector3 position)
         {
-            // Caps concurrent explosion sounds at 25; the count is released by SrcDel once the
+            // Caps concurrent explosion sounds at 25; the count is released by ReleaseSource once the
             // clip length has elapsed.
             if (sources >= 25) return;
             sources++;
@@ -158,10 +158,10 @@ namespace ExplosiveBullets
             source.volume = volume / Mathf.Lerp(0.2f, 1f, Time.timeScale);
             source.Play();
             UnityEngine.Object.Destroy(ExplosionObj, source.clip.length);
-            MelonCoroutines.Start(SrcDel(source.clip.length));
+            MelonCoroutines.Start(ReleaseSource(source.clip.length));
         }
         
-        static IEnumerator SrcDel(float t)
+        static IEnumerator ReleaseSource(float t)
         {
             yield return new WaitForSeconds(t);
             sources--;
