@@ -210,14 +210,14 @@ namespace ExplosiveBullets
                 // The visual effect scales with radius: radius 2 doubles the prefab's scale.
                 explosion.transform.localScale *= radius;
                 var light = explosion.GetComponent<Light>();
-                // The light starts dark, and Bye animates it.
+                // The light starts dark, and Flash animates it.
                 light.range = 0f;
                 light.intensity = 0f;
                 var particle = explosion.GetComponent<ParticleSystem>();
                 explosion.SetActive(true);
 
                 PlayClip(world);
-                MelonCoroutines.Start(Bye(explosion, particle, light, radius));
+                MelonCoroutines.Start(Flash(explosion, particle, light, radius));
             }
 
             var allcol = Physics.OverlapSphere(world, radius);
@@ -292,7 +292,7 @@ namespace ExplosiveBullets
         /// slowly. The object is destroyed once the particle system stops or is gone, whichever way
         /// the light ended.
         /// </summary>
-        static IEnumerator Bye(GameObject obj, ParticleSystem particle, Light light, float radius)
+        static IEnumerator Flash(GameObject obj, ParticleSystem particle, Light light, float radius)
         {
             bool increase = true;
             float elapsed = 0f;
